@@ -215,11 +215,6 @@ public sealed class JobTests(PluginHost host)
     internal static async Task<JsonElement> Game(HttpClient client, string gameId)
         => (await client.GetFromJsonAsync<JsonElement>($"/TorteVan/Games/Games/{gameId}")).GetProperty("game");
 
-    private async Task<(string LibraryId, string GameId)> MarioLibrary()
-    {
-        var folder = host.Folder(("Super Mario Bros. (World).nes", Roms.HeaderedNes(Roms.Body(8192))));
-        var libraryId = await host.AddScannedLibrary(new { name = "NES", systemId = "nes", path = folder });
-        var games = await _admin.GetFromJsonAsync<JsonElement>($"/TorteVan/Games/Admin/Games?libraryId={libraryId}");
-        return (libraryId, games.GetProperty("items")[0].GetProperty("id").GetString()!);
-    }
+    private Task<(string LibraryId, string GameId)> MarioLibrary()
+        => host.ScannedGame("nes", "Super Mario Bros. (World).nes", Roms.HeaderedNes(Roms.Body(8192)));
 }

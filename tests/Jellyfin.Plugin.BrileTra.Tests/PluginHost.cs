@@ -75,6 +75,13 @@ public sealed class PluginHost : IAsyncLifetime
         return (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("id").GetString()!;
     }
 
+    /// <summary>Adds a library of one ROM, waits for its scan and gives the game.</summary>
+    public async Task<(string LibraryId, string GameId)> ScannedGame(string systemId, string fileName, byte[] content)
+    {
+        var libraryId = await AddScannedLibrary(new { name = systemId + " games", systemId, path = Folder((fileName, content)) });
+        return (libraryId, Services.GetRequiredService<GameStore>().Games(libraryId).Single().Id);
+    }
+
     public async Task WaitForScan()
     {
         var coordinator = Services.GetRequiredService<GameScanCoordinator>();

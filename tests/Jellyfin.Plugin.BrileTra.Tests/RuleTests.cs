@@ -142,10 +142,5 @@ public sealed class RuleTests(PluginHost host)
         Assert.True(restarted.UserStates(Guid.Parse("8e1b4c6d-2a3f-4d9b-8c7a-6b5e4d3c2b02"))[gameId].Favorite);
     }
 
-    private async Task<string> AnyGame()
-    {
-        var folder = host.Folder(("Chrono Trigger (USA).sfc", Roms.Body(4096)));
-        var libraryId = await host.AddScannedLibrary(new { name = "SNES", systemId = "snes", path = folder });
-        return host.Services.GetRequiredService<GameStore>().Games(libraryId).Single().Id;
-    }
+    private async Task<string> AnyGame() => (await host.ScannedGame("snes", "Chrono Trigger (USA).sfc", Roms.Body(4096))).GameId;
 }
