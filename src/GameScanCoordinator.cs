@@ -40,6 +40,7 @@ public sealed class GameScanCoordinator
             return false;
         }
 
+        ScanStatus scan;
         lock (_gate)
         {
             // Only one scan runs at a time; the check and the new status are set under the same
@@ -49,7 +50,7 @@ public sealed class GameScanCoordinator
                 return false;
             }
 
-            _status = new ScanStatus
+            _status = scan = new ScanStatus
             {
                 Running = true,
                 LibraryId = library.Id,
@@ -65,12 +66,17 @@ public sealed class GameScanCoordinator
         {
             try
             {
-                // Progress may invoke this callback after the scan returns, so a late report can
-                // overwrite the final counts.
+                // Progress may invoke this callback after the scan returns; a report that arrives
+                // once this scan has finished changes nothing.
                 var progress = new Progress<ScanProgress>(value =>
                 {
                     lock (_gate)
                     {
+                        if (_status != scan || !scan.Running)
+                        {
+                            return;
+                        }
+
                         _status.Scanned = value.Scanned;
                         _status.Matched = value.Matched;
                         _status.Total = value.Total;

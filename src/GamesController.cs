@@ -774,24 +774,16 @@ public sealed class GamesController : ControllerBase
 
     private GameMetadata MapMetadata(GameRecord game)
     {
-        var metadata = game.Metadata;
-        if (metadata is null)
+        // An unmatched game still gets metadata built from the file name; the administrator's
+        // overrides and its stored artwork are applied below, as for a matched game.
+        var metadata = game.Metadata ?? new GameMetadata
         {
-            // An unmatched game still gets metadata built from the file name and the
-            // administrator's overrides. Artwork and preview lists are left at their defaults, so
-            // uploaded artwork does not appear here until the game is matched.
-            return new GameMetadata
-            {
-                Id = game.Id,
-                SystemId = game.SystemId,
-                Title = game.TitleOverride ?? GameScanner.DisplayTitle(game.FileName),
-                SortTitle = game.TitleOverride ?? GameScanner.DisplayTitle(game.FileName),
-                Summary = game.SummaryOverride,
-                Developer = game.DeveloperOverride,
-                Publisher = game.PublisherOverride,
-                Source = new GameMetadataSource { Name = "TorteVan Games" }
-            };
-        }
+            Id = game.Id,
+            SystemId = game.SystemId,
+            Title = GameScanner.DisplayTitle(game.FileName),
+            SortTitle = GameScanner.DisplayTitle(game.FileName),
+            Source = new GameMetadataSource { Name = "TorteVan Games" }
+        };
 
         // Custom artwork is listed before catalog artwork, and primaries come first within each
         // group. The cover, backdrop and logo picks below take the first match, so an uploaded
