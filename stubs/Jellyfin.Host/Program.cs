@@ -23,6 +23,7 @@ builder.Services.AddHttpClient();
 builder.Services.AddControllers().AddApplicationPart(typeof(Plugin).Assembly);
 builder.Services.AddAuthentication("Jellyfin").AddScheme<AuthenticationSchemeOptions, TokenAuthenticationHandler>("Jellyfin", null);
 builder.Services.AddAuthorization();
+// The plug-in's registrator does not use the application host, so none is handed in.
 new PluginServiceRegistrator().RegisterServices(builder.Services, null!);
 
 var app = builder.Build();
