@@ -72,7 +72,7 @@ public sealed class GameScanCoordinator
                 {
                     lock (_gate)
                     {
-                        if (_status != scan || !scan.Running)
+                        if (!scan.Running)
                         {
                             return;
                         }
