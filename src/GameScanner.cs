@@ -69,8 +69,9 @@ public sealed class GameScanner
             .OrderBy(path => path, StringComparer.OrdinalIgnoreCase)
             .ToList();
         // Existing records are keyed case-insensitively, matching the path comparison used for
-        // IDs. Hashes, metadata, artwork and user overrides carry over to the rebuilt record, so
-        // unchanged files are not re-fingerprinted.
+        // IDs. Metadata, artwork and user overrides carry over to the rebuilt record; hashes carry
+        // over only while the file's size and modification time are unchanged, so unchanged files
+        // are not re-fingerprinted.
         var existing = _store.Games(library.Id).ToDictionary(item => item.RelativePath, StringComparer.OrdinalIgnoreCase);
         var records = new List<GameRecord>(paths.Count);
         for (var index = 0; index < paths.Count; index++)
@@ -81,7 +82,9 @@ public sealed class GameScanner
             // lookup into existing records, match across operating systems.
             var relative = Path.GetRelativePath(library.Path, path).Replace(Path.DirectorySeparatorChar, '/');
             var info = new FileInfo(path);
+            var modifiedAt = new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds();
             existing.TryGetValue(relative, out var previous);
+            var hashes = previous is not null && previous.FileSize == info.Length && previous.ModifiedAt == modifiedAt ? previous : null;
             records.Add(new GameRecord
             {
                 Id = StableGameId(library.Id, relative),
@@ -91,12 +94,12 @@ public sealed class GameScanner
                 RelativePath = relative,
                 FileName = info.Name,
                 FileSize = info.Length,
-                ModifiedAt = new DateTimeOffset(info.LastWriteTimeUtc).ToUnixTimeMilliseconds(),
-                Crc32 = previous?.Crc32,
-                Md5 = previous?.Md5,
-                Sha1 = previous?.Sha1,
-                RetroAchievementsHash = previous?.RetroAchievementsHash,
-                ContentSize = previous?.ContentSize,
+                ModifiedAt = modifiedAt,
+                Crc32 = hashes?.Crc32,
+                Md5 = hashes?.Md5,
+                Sha1 = hashes?.Sha1,
+                RetroAchievementsHash = hashes?.RetroAchievementsHash,
+                ContentSize = hashes?.ContentSize,
                 Metadata = previous?.Metadata,
                 Artwork = previous?.Artwork ?? [],
                 TitleOverride = previous?.TitleOverride,

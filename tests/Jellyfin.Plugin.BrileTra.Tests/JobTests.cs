@@ -164,16 +164,18 @@ public sealed class JobTests(PluginHost host)
     }
 
     [Fact]
-    public async Task ScanPicksUpNewFiles()
+    public async Task ScanPicksUpNewAndChangedFiles()
     {
-        var (libraryId, _) = await MarioLibrary();
+        var (libraryId, gameId) = await MarioLibrary();
         var folder = (await _admin.GetFromJsonAsync<JsonElement>("/TorteVan/Games/Admin/Status")).GetProperty("libraries").EnumerateArray()
             .Single(item => item.GetProperty("id").GetString() == libraryId).GetProperty("path").GetString()!;
         File.WriteAllBytes(Path.Combine(folder, "Metroid.nes"), Roms.Body(1024));
+        File.WriteAllBytes(Path.Combine(folder, "Super Mario Bros. (World).nes"), Roms.LanternKeeper);
         Assert.Equal(HttpStatusCode.Accepted, (await _admin.PostAsync($"/TorteVan/Games/Admin/Libraries/{libraryId}/Scan", null)).StatusCode);
         await host.WaitForScan();
         var games = await _admin.GetFromJsonAsync<JsonElement>($"/TorteVan/Games/Admin/Games?libraryId={libraryId}&search=metroid");
         Assert.Equal("nes-metroid", games.GetProperty("items")[0].GetProperty("metadata").GetProperty("id").GetString());
+        Assert.Equal("nes-lantern-keeper", (await Game(_admin, gameId)).GetProperty("metadata").GetProperty("id").GetString());
     }
 
     [Fact]
