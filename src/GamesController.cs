@@ -411,7 +411,7 @@ public sealed class GamesController : ControllerBase
     }
 
     [HttpGet("/TorteVan/Games/Admin/Status")]
-    [Authorize(Roles = "Administrator")]
+    [Authorize(Roles = AdministratorRole)]
     public IActionResult AdminStatus()
     {
         var games = _store.Games();
@@ -428,7 +428,7 @@ public sealed class GamesController : ControllerBase
     }
 
     [HttpGet("/TorteVan/Games/Admin/Directories")]
-    [Authorize(Roles = "Administrator")]
+    [Authorize(Roles = AdministratorRole)]
     public IActionResult AdminDirectories([FromQuery] string? path = null)
     {
         try
@@ -495,7 +495,7 @@ public sealed class GamesController : ControllerBase
     }
 
     [HttpGet("/TorteVan/Games/Admin/Games")]
-    [Authorize(Roles = "Administrator")]
+    [Authorize(Roles = AdministratorRole)]
     public IActionResult AdminGames([FromQuery] string? libraryId = null, [FromQuery] string? systemId = null, [FromQuery] string? search = null, [FromQuery] int offset = 0, [FromQuery] int limit = 250)
     {
         // The admin listing is not filtered by user access, so it covers every library.
