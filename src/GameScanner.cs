@@ -1,11 +1,8 @@
 using System.Globalization;
 using System.IO.Hashing;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using SharpCompress.Archives;
-using SharpCompress.Archives.SevenZip;
-using SharpCompress.Archives.Zip;
 using Microsoft.Extensions.Logging;
 
 namespace Jellyfin.Plugin.BrileTra;

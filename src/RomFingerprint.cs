@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Jellyfin.Plugin.BrileTra;
 
 /// <summary>
